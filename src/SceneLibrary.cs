@@ -3,6 +3,8 @@ using System.Text;
 
 namespace PixelVolume;
 
+internal sealed record SceneEntry(string Id, string Title);
+
 internal sealed record SceneContent(string Kind, string? Html = null);
 
 internal sealed class SceneLibrary
