@@ -37,8 +37,6 @@ internal sealed class VolumeWindow : Window
     {
         this.diagnostics = diagnostics;
         Title = "像素音量";
-        Width = 960;
-        Height = 600;
         var import = new Button { Content = "导入场景" };
         import.Click += (_, _) => ImportScene();
         var remove = new Button { Content = "删除场景" };
