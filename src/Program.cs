@@ -21,7 +21,7 @@ internal static class Program
                 var release = UpdateClient.CheckAsync().GetAwaiter().GetResult();
                 File.WriteAllText(args[1], JsonSerializer.Serialize(new
                 {
-                    current = "0.2.8",
+                    current = UpdateClient.CurrentVersion,
                     latest = release.Version,
                     newer = release.IsNewer,
                     configured = true,
