@@ -95,8 +95,8 @@ internal sealed class SceneLibrary
     private static SceneEntry? Entry(string id)
     {
         // Imported ids are "<32 hex guid>-<title>.html", so the shortest valid id is 32 + 1 + 0 +
-        // 5 = 37 chars; requiring 39 also rejects titles under two chars that Import would never
-        // produce from "导入场景".
+        // 5 = 38 chars; requiring 39 also rejects an empty title, which Import never produces
+        // since it falls back to "导入场景".
         if (id.Length < 39
             || id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
             || !id.EndsWith(".html", StringComparison.Ordinal)
